@@ -483,7 +483,7 @@ namespace SSISTransferLoginsTask
                 {
                     foreach (User user in database.Users)
                     {
-                        if (user.Login != null)
+                        if (user.Login != null && SelectedLoginsDatabases.Contains(database.Name))
                         {
                             transfetedlogin.Add(user.Login);
                         }
