@@ -34,9 +34,10 @@ namespace Microsoft.SqlServer.Management.Smo
                 try
                 {
                     Stream stream = client.GetStream();
+                    var reader = new BinaryReader(stream);
                     byte type;
                     byte[] message;
-                    while ((message = Read(new BinaryReader(stream), out type)) != null)
+                    while ((message = Read(reader, out type)) != null)
                     {
                         var reply = new BinaryWriter(new MemoryStream());
                         int start = type == 0x12 || type == 0x10 ? 0 : BitConverter.ToInt32(message, 0);
