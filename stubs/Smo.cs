@@ -19,7 +19,7 @@ namespace Microsoft.SqlServer.Management.Smo
         public byte[] Sid { get; set; }
         public string DefaultDatabase { get; set; }
         public string Language { get; set; }
-        public bool IsPasswordExpired { get; set; }
+        public bool PasswordExpirationEnabled { get; set; }
         public bool PasswordPolicyEnforced { get; set; }
         public string Credential { get; set; }
         public string AsymmetricKey { get; set; }

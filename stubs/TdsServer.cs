@@ -253,20 +253,29 @@ namespace Microsoft.SqlServer.Management.Smo
                 login.LoginType = LoginType.AsymmetricKey;
                 login.AsymmetricKey = Unquote(match.Groups[4].Value);
             }
+            bool emptyPassword = false;
             foreach (Match option in Regex.Matches(match.Groups[5].Value, @"(\w+) = ('(?:[^']|'')*'|\S+)( HASHED)?"))
             {
                 string value = option.Groups[2].Value;
                 switch (option.Groups[1].Value.ToUpperInvariant())
                 {
-                    case "PASSWORD": login.PasswordHash = option.Groups[3].Success ? Hex(value) : SHA512.Create().ComputeHash(Encoding.Unicode.GetBytes(Unquote(value))); break;
+                    case "PASSWORD": login.PasswordHash = option.Groups[3].Success ? Hex(value) : SHA512.Create().ComputeHash(Encoding.Unicode.GetBytes(Unquote(value))); emptyPassword = value == "''"; break;
                     case "SID": login.Sid = Hex(value); break;
                     case "DEFAULT_DATABASE": login.DefaultDatabase = Unquote(value); break;
                     case "DEFAULT_LANGUAGE": login.Language = Unquote(value); break;
-                    case "CHECK_EXPIRATION": login.IsPasswordExpired = value.ToUpperInvariant() == "ON"; break;
+                    case "CHECK_EXPIRATION": login.PasswordExpirationEnabled = value.ToUpperInvariant() == "ON"; break;
                     case "CHECK_POLICY": login.PasswordPolicyEnforced = value.ToUpperInvariant() == "ON"; break;
                     case "CREDENTIAL": login.Credential = Unquote(value); break;
                     default: throw new SqlError(102, "The SQL Server stand-in has no option " + option.Value);
                 }
+            }
+            if (emptyPassword && login.PasswordPolicyEnforced)
+            {
+                throw new SqlError(15118, "Password validation failed. The password does not meet the operating system policy requirements because it is too short.");
+            }
+            if (login.PasswordExpirationEnabled && !login.PasswordPolicyEnforced)
+            {
+                throw new SqlError(15122, "The CHECK_EXPIRATION option cannot be used when CHECK_POLICY is OFF.");
             }
             if (Logins.Exists(l => string.Equals(l.Name, login.Name, StringComparison.OrdinalIgnoreCase)))
             {

@@ -38,6 +38,7 @@ namespace CopyLogins.Tests
                     Assert.Equal(fromKey ? null : login.DefaultDatabase, copy.DefaultDatabase);
                     Assert.Equal(fromKey ? null : login.Language, copy.Language);
                     Assert.Equal(login.Certificate + login.AsymmetricKey, copy.Certificate + copy.AsymmetricKey);
+                    Assert.Equal(login.LoginType == LoginType.SqlLogin, copy.PasswordExpirationEnabled && copy.PasswordPolicyEnforced);
                     Assert.False(copy.IsDisabled);
                 }
             }

@@ -33,7 +33,7 @@ namespace CopyLogins.Tests
 
         public static Login Login(string name, LoginType type, byte sid)
         {
-            return new Login { Name = name, LoginType = type, Sid = new[] { sid, sid }, PasswordHash = new byte[] { 2, sid }, DefaultDatabase = "Sales", Language = "Deutsch" };
+            return new Login { Name = name, LoginType = type, Sid = new[] { sid, sid }, PasswordHash = new byte[] { 2, sid }, DefaultDatabase = "Sales", Language = "Deutsch", PasswordExpirationEnabled = true, PasswordPolicyEnforced = true };
         }
 
         public void FireError(int errorCode, string subComponent, string description, string helpFile, int helpContext)

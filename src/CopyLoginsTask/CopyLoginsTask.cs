@@ -378,7 +378,7 @@ namespace SSISTransferLoginsTask
             {
                 cmd.AppendFormat(" ,DEFAULT_LANGUAGE={0}", GetQuoted(login.Language));
             }
-            if (login.IsPasswordExpired)
+            if (login.PasswordExpirationEnabled && CopyPassword)
             {
                 cmd.Append(" ,CHECK_EXPIRATION=ON");
             }
@@ -386,7 +386,7 @@ namespace SSISTransferLoginsTask
             {
                 cmd.Append(" ,CHECK_EXPIRATION=OFF");
             }
-            if (login.PasswordPolicyEnforced)
+            if (login.PasswordPolicyEnforced && CopyPassword)
             {
                 cmd.Append(" ,CHECK_POLICY=ON");
             }
