@@ -29,18 +29,18 @@ namespace SSISTransferLoginsTask
         {
             get
             {
-                return _SelectedLoginSDatabases;
+                return _SelectedLoginsDatabases;
             }
             set
             {
-                _SelectedLoginSDatabases = value;
+                _SelectedLoginsDatabases = value;
             }
         }
         public bool CopySID { get; set; }
         public bool CopyPassword { get; set; }
         public bool StopOnError { get; set; }
        
-        private string[] _SelectedLoginSDatabases = new string[0];
+        private string[] _SelectedLoginsDatabases = new string[0];
         
         #region TaskMethods
 
@@ -288,7 +288,7 @@ namespace SSISTransferLoginsTask
                 case LoginType.WindowsGroup:
                     return CreateWindowsLogin(InitCmd, destination, login);
                 case LoginType.AsymmetricKey:
-                    return CreateAssymetricKeyLogin(InitCmd, destination, login);
+                    return CreateAsymmetricKeyLogin(InitCmd, destination, login);
                 case LoginType.Certificate:
                     return CreateCertificateLogin(InitCmd, destination, login);
                 default:
@@ -324,7 +324,7 @@ namespace SSISTransferLoginsTask
             }
         }
 
-        private Exception CreateAssymetricKeyLogin(string initCmd, SqlConnection destination, Microsoft.SqlServer.Management.Smo.Login login)
+        private Exception CreateAsymmetricKeyLogin(string initCmd, SqlConnection destination, Microsoft.SqlServer.Management.Smo.Login login)
         {
             StringBuilder cmd = new StringBuilder(initCmd);
             cmd.AppendFormat("CREATE LOGIN {0} FROM ASYMMETRIC KEY {1}", GetQuoted(login.Name), GetQuoted(login.AsymmetricKey));
@@ -467,10 +467,10 @@ namespace SSISTransferLoginsTask
             }
             else if(LoginsTransferred==SSISTransferLoginsTask.LoginsTransferred.SelectedLogins)
             {
-                HashSet<string> transfetedlogin = new HashSet<string>(SelectedLoginsDatabases);
+                HashSet<string> transferredLogins = new HashSet<string>(SelectedLoginsDatabases);
                 foreach(Login login in source.Logins)
                 {
-                    if(transfetedlogin.Contains(login.Name))
+                    if(transferredLogins.Contains(login.Name))
                     {
                         yield return login;
                     }
@@ -478,20 +478,20 @@ namespace SSISTransferLoginsTask
             }
             else if(LoginsTransferred==SSISTransferLoginsTask.LoginsTransferred.SelectedDatabases)
             {
-                HashSet<string> transfetedlogin = new HashSet<string>();
+                HashSet<string> transferredLogins = new HashSet<string>();
                 foreach (Database database in source.Databases)
                 {
                     foreach (User user in database.Users)
                     {
                         if (user.Login != null && SelectedLoginsDatabases.Contains(database.Name))
                         {
-                            transfetedlogin.Add(user.Login);
+                            transferredLogins.Add(user.Login);
                         }
                     }
                 }
                 foreach (Login login in source.Logins)
                 {
-                    if (transfetedlogin.Contains(login.Name))
+                    if (transferredLogins.Contains(login.Name))
                     {
                         yield return login;
                     }

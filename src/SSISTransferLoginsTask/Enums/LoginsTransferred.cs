@@ -1,7 +1,7 @@
 namespace SSISTransferLoginsTask
 {
     /// <summary>
-    /// Type of Loogin Tranfer
+    /// Type of Login Transfer
     /// </summary>
     public enum LoginsTransferred
     {
