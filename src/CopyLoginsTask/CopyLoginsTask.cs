@@ -454,7 +454,6 @@ namespace SSISTransferLoginsTask
             return '[' + identifier.Replace("]", "]]") + ']';
         }
 
-        #region newtask
         private IEnumerable<Microsoft.SqlServer.Management.Smo.Login> GetLogins()
         {
             Server source = (Microsoft.SqlServer.Management.Smo.Server)SourceConnection.AcquireConnection(null);
@@ -498,6 +497,5 @@ namespace SSISTransferLoginsTask
                 }
             }
         }
-        #endregion
     }
 }
