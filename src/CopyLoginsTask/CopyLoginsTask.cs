@@ -93,9 +93,9 @@ namespace SSISTransferLoginsTask
             {
                 this.IfObjectExists = SSISTransferLoginsTask.IfObjectExists.Fail;
             }
-            CopySID = node.Attributes["CopySID"].Value == true.ToString() ? true : false;
-            CopyPassword = node.Attributes["CopyPassword"].Value == true.ToString() ? true : false;
-            StopOnError = node.Attributes["StopOnError"].Value == true.ToString() ? true : false;
+            CopySID = node.Attributes["CopySID"].Value == true.ToString();
+            CopyPassword = node.Attributes["CopyPassword"].Value == true.ToString();
+            StopOnError = node.Attributes["StopOnError"].Value == true.ToString();
 
             System.Xml.XmlNode selectedLoginNode = node.GetElementsByTagName("SelectedLoginsDatabases")[0];
             SelectedLoginsDatabases = new string[selectedLoginNode.ChildNodes.Count];
@@ -435,9 +435,7 @@ namespace SSISTransferLoginsTask
             SqlParameter parameter = new SqlParameter("@login", login.Name);
             command.Parameters.Add(parameter);
             byte[] res = (byte[])command.ExecuteScalar();
-            StringBuilder str = new StringBuilder();
-            str.Append(GetHexString(res));
-            return str.ToString();
+            return GetHexString(res);
         }
         private static string GetHexString(byte[] bytes)
         {
